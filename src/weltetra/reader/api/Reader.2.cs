@@ -389,6 +389,7 @@ namespace weltetra.reader.api
             this.socket = socket;
             f(this, new ReaderEventArgs(ReaderEventKind.Connected, ReaderEventKind.Connected.ToString(), null, 0));
             Thread thread = new Thread(new ParameterizedThreadStart(SocketHandler));
+            IsRunningThread = true;
             thread.Start(this);
         }
         private string GetMacAddress(IPAddress ipAddress)
@@ -2057,7 +2058,6 @@ namespace weltetra.reader.api
                     }
                     catch (TimeoutException)
                     {
-                        continue;
                     }
                     catch (IOException ioe)
                     {

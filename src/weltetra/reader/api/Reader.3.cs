@@ -108,6 +108,8 @@ namespace weltetra.reader.api
         SioInputStatus,
         SioOutputStatus,
         SioVersion,
+        SensorReport,
+        MonitorReport,
     };
 
     public enum ModelType
@@ -157,6 +159,7 @@ namespace weltetra.reader.api
         Tcp,
         Udp,
         Serial,
+        NLNetwork,
     };
 
     /// <summary>
