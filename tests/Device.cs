@@ -50,13 +50,13 @@ namespace ReaderTests
         {
             reader.ReaderEvent += (sender, e) => queue.Add(e);
         }
-        public ReaderEventArgs Next(ReaderEventKind kind, int ms = 5000)
+        public ReaderEventArgs Next(ReaderEventKind? kind = null, int ms = 5000)
         {
             Stopwatch watch = Stopwatch.StartNew();
             ReaderEventArgs e;
             while (queue.TryTake(out e, Math.Max(0, ms - (int)watch.ElapsedMilliseconds)))
             {
-                if (e.EventKind == kind) return e;
+                if (kind == null || e.EventKind == kind) return e;
             }
             throw new Xunit.Sdk.XunitException("no " + kind + " within " + ms + " ms");
         }
@@ -64,7 +64,7 @@ namespace ReaderTests
         {
             return Text(Next(kind, ms));
         }
-        public bool None(ReaderEventKind kind, int ms)
+        public bool None(ReaderEventKind? kind, int ms)
         {
             try
             {
