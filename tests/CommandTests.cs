@@ -34,6 +34,7 @@ namespace ReaderTests
                 check(() => reader.SetSession(1), reader.GetSession, ReaderEventKind.Session, ">s1");
                 check(() => reader.SetSession(0, 1, 2), reader.GetSession, ReaderEventKind.Session, ">s0 1 2");
                 check(null, reader.GetIpAddress, ReaderEventKind.IpAddress, ">r127.0.0.1");
+                check(() => reader.SetIpAddress("127.0.0.2"), reader.GetIpAddress, ReaderEventKind.IpAddress, ">r127.0.0.2");
                 check(() => reader.SetIpConfig(1, "255.255.255.0"), () => reader.GetIpConfig(1), ReaderEventKind.IpAddress, ">r1255.255.255.0");
                 check(() => reader.SetWritePort(6000), reader.GetWritePort, ReaderEventKind.WritePort, ">26000");
                 check(() => reader.SetSelectMask(1, 32, 16, "3008"), reader.GetSelectMask, ReaderEventKind.SelectMask, ">m1 32 16 3008");

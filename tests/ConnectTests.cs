@@ -18,8 +18,11 @@ namespace ReaderTests
         {
             using (Device device = new Device())
             {
-                Events events;
-                Reader reader = Events.Connect(device, out events);
+                Reader reader = new Reader(ConnectType.Tcp);
+                Events events = new Events(reader);
+                reader.KeepAliveTime = 5000;
+                reader.ConnectSocket("127.0.0.1", device.Port);
+                Assert.Equal("Connected", events.Next(ReaderEventKind.Connected).Message);
                 reader.GetVersion(1);
                 Assert.Equal(">v1ReaderDevice 1.0", events.NextText(ReaderEventKind.Version));
                 reader.Close(CloseType.Close);

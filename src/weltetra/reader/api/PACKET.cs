@@ -5,7 +5,7 @@ namespace weltetra.reader.api
     /// <summary>
     /// One command frame as the reader reads it: '>' + payload + "\r\n".
     /// </summary>
-    public class PACKET
+    internal class PACKET
     {
         public byte[] packet;
         public bool bResponseRequired;
