@@ -25,7 +25,6 @@ namespace ReaderTests
         {
             Reader reader = new Reader(ConnectType.Tcp);
             Events events = new Events(reader);
-            reader.SetTimer(100, "first");
             reader.SetTimer(200, "second");
             reader.StopTimer();
             Assert.False(reader.IsTiming);

@@ -229,9 +229,9 @@ namespace ReaderDevice
                     Emit(">9S");
                     Emit(">9C01");
                     break;
-                case "s": settings["s"] = t.Length > 1 ? t[1] : "1"; break;
+                case "s": settings["carrier"] = t.Length > 1 ? t[1] : "1"; break;
                 case "t": settings["n"] = t[1]; break;
-                case "v": settings["v"] = t[1]; break;
+                case "v": settings["modulation"] = t[1]; break;
                 case "r": Emit(">9C" + Access(t, false)); break;
                 case "w": Emit(">9C" + Access(t, true)); break;
                 case "l": Emit(">9C" + Lock(t)); break;
