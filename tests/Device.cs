@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using weltetra.reader.api;
 using Xunit;
 
@@ -48,7 +49,8 @@ namespace ReaderTests
 
         public Events(Reader reader)
         {
-            reader.ReaderEvent += (sender, e) => queue.Add(e);
+            // a payload may be the reader's receive buffer, which the next frame overwrites: keep a copy
+            reader.ReaderEvent += (sender, e) => queue.Add(e.Payload == null ? e : new ReaderEventArgs(e.EventKind, e.Message, (byte[])e.Payload.Clone(), e.Length));
         }
         public ReaderEventArgs Next(ReaderEventKind? kind = null, int ms = 5000)
         {
@@ -56,7 +58,13 @@ namespace ReaderTests
             ReaderEventArgs e;
             while (queue.TryTake(out e, Math.Max(0, ms - (int)watch.ElapsedMilliseconds)))
             {
-                if (kind == null || e.EventKind == kind) return e;
+                if (kind == null || e.EventKind == kind)
+                {
+                    // the handler runs on the reader's thread, which resets the last command's kind after
+                    // raising an answer: let it finish before the test sends the next command
+                    Thread.Sleep(50);
+                    return e;
+                }
             }
             throw new Xunit.Sdk.XunitException("no " + kind + " within " + ms + " ms");
         }
