@@ -43,10 +43,35 @@ namespace ReaderTests
                 reader.ConnectTimeOut = 300;
                 reader.ConnectSocket("127.0.0.1", port);
                 Assert.Equal(new SocketException(10060).Message, events.Next(ReaderEventKind.Disconnected).Message);
-                Assert.True(events.None(ReaderEventKind.Connected, 1000));
+                Assert.True(events.None(null, 1000));
                 string remote = ":" + port.ToString("X4") + " ";
                 Assert.DoesNotContain(File.ReadAllLines("/proc/net/tcp").Skip(1), row => row.Substring(20, 15).Contains(remote));
             }
+            listener.Stop();
+        }
+
+        [Fact]
+        public void EverySubscriberLearnsHowAConnectEnds()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Reader reader = new Reader(ConnectType.Tcp);
+            reader.ConnectSocket("localhost", port); // no subscriber: nobody to tell
+            Events first = new Events(reader), second = new Events(reader);
+            reader.ConnectSocket("localhost", port);
+            Assert.Equal(Reader.Unknown, first.Next(ReaderEventKind.Disconnected).Message);
+            Assert.Equal(Reader.Unknown, second.Next(ReaderEventKind.Disconnected).Message);
+            reader.ConnectSocket("127.0.0.1", port); // refused
+            Assert.Equal(new SocketException(10061).Message, first.Next(ReaderEventKind.Disconnected).Message);
+            Assert.Equal(new SocketException(10061).Message, second.Next(ReaderEventKind.Disconnected).Message);
+            listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            reader.ConnectSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            first.Next(ReaderEventKind.Connected);
+            second.Next(ReaderEventKind.Connected);
+            reader.Close(CloseType.Close);
             listener.Stop();
         }
 
@@ -92,6 +117,8 @@ namespace ReaderTests
                 Assert.Equal(">9C01", events.NextText(ReaderEventKind.TagResponseCode));
                 reader.Close(CloseType.Close);
                 socat.Kill();
+                socat.WaitForExit();
+                Assert.False(reader.ConnectSerial(portName, 115200)); // still listed, but the port behind it is gone
             }
             File.Delete(portName);
         }
@@ -124,6 +151,10 @@ namespace ReaderTests
                 peer.Send(Encoding.ASCII.GetBytes(">9S\r\n>9C01\r\n"));
                 Assert.Equal(">9S", secondEvents.NextText(ReaderEventKind.StopOperation));
                 Assert.Equal("Success", secondEvents.Next(ReaderEventKind.TagResponseCode).Message);
+                peer.Send(Encoding.ASCII.GetBytes(">9C77\r\n"));
+                Assert.Equal("unknown", secondEvents.Next(ReaderEventKind.TagResponseCode).Message);
+                peer.Send(Encoding.ASCII.GetBytes(">v911\r\n"));
+                Assert.Equal("unknown", secondEvents.Next(ReaderEventKind.State).Message);
                 second.Close(CloseType.Close);
             }
             listener.Stop();

@@ -314,6 +314,7 @@ namespace weltetra.reader.api
 
                 if (!success)
                 {
+                    socket.Close();
                     NetworkUtil.CloseRemoteIPPort(this.ipAddr, this.socketPort);
                     throw new SocketException(10060);
                 }
@@ -329,7 +330,7 @@ namespace weltetra.reader.api
             }
             if (eventKind != ReaderEventKind.None)
             {
-                f.BeginInvoke(this, new ReaderEventArgs(eventKind, message, null, 0), null, null);
+                if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
         }
         private void OnConnected(IAsyncResult ar)
@@ -347,12 +348,13 @@ namespace weltetra.reader.api
                     thread.Start(this);
                     eventKind = ReaderEventKind.Connected;
                     message = eventKind.ToString();
-                    f.BeginInvoke(this, new ReaderEventArgs(eventKind, message, null, 0), null, null);
+                    if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
                 }
             }
             catch (SocketException se)
             {
                 message = se.Message;
+                if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
             catch (ObjectDisposedException)
             {
@@ -610,9 +612,9 @@ namespace weltetra.reader.api
                                     case "C": // Tag response code
                                         if (resp.Substring(3, 2) == "01") // Memory Tag Read Result
                                         {
-                                            this.readerState &= ~ReaderState.Inventorying;
+                                            UnSetReaderState(ReaderState.Inventorying);
                                         }
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses[resp.Substring(3, 2)], rsp, rsp.Length));
+                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, Responses(resp.Substring(3, 2)), rsp, rsp.Length));
                                         break;
                                     default:
                                         if (resp.StartsWith(">#PPAC"))
@@ -651,7 +653,7 @@ namespace weltetra.reader.api
                                                 case (byte)'v':
                                                     if (resp.Substring(0, 3) == ">v9")
                                                     {
-                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, states[resp.Trim().Substring(3)], rsp, rsp.Length));
+                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, States(resp.Trim().Substring(3)), rsp, rsp.Length));
                                                     }
                                                     else
                                                     {
@@ -794,7 +796,7 @@ namespace weltetra.reader.api
                                     case "C": // tag response code
                                         if (text.Substring(3, 2) == "01") // Memory Tag Read Result
                                         {
-                                            this.readerState &= ~ReaderState.Inventorying;
+                                            UnSetReaderState(ReaderState.Inventorying);
                                         }
                                         f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, string.Empty, rcvBuf, rcvBuf.Length));
                                         break;
@@ -1995,6 +1997,7 @@ namespace weltetra.reader.api
             {
                 return rt;
             }
+            rt = false;
             try
             {
                 port = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One);
