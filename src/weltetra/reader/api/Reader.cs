@@ -306,7 +306,7 @@ namespace weltetra.reader.api
             try
             {
                 socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                SocektOption.SetKeepAlive(socket, keepAliveTime);
+                SocketOption.SetKeepAlive(socket, keepAliveTime);
 
                 AsyncCallback onConnected = new AsyncCallback(OnConnected);
                 IAsyncResult iaSyncResult = socket.BeginConnect(new IPEndPoint(IPAddress.Parse(ipAddr), port), onConnected, socket);                

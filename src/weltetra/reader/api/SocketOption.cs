@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace weltetra.reader.api
 {
-    public static class SocektOption
+    public static class SocketOption
     {
         /// <summary>
         /// Turns TCP keep-alive on: the first probe after keepAliveTime ms idle, then one each keepAliveTime ms.
