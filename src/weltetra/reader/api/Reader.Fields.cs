@@ -21,7 +21,7 @@ namespace weltetra.reader.api
         private Socket socket;
         private int antennaState;
         private TagType tagType;
-        private ReaderEventHandler f;
+        private ReaderEventHandler readerEvent;
         private ReaderEventKind currentEvent;
         private CloseType closeType;
         private ReaderState readerState;

@@ -197,9 +197,9 @@ namespace weltetra.reader.api
         public event ReaderEventHandler ReaderEvent
         {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { f += value; }
+            add { readerEvent += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { f -= value; }
+            remove { readerEvent -= value; }
         }
         //lock
         private void SetReaderState(ReaderState state)
@@ -274,7 +274,7 @@ namespace weltetra.reader.api
         private void TimerHandler(Object sender, EventArgs e)
         {
             timer.Enabled = false;
-            if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Timer, timerMessage, null, 0));
+            if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Timer, timerMessage, null, 0));
         }
         public bool IsTiming { get { return (timer != null && timer.Enabled); } }
 
@@ -330,7 +330,7 @@ namespace weltetra.reader.api
             }
             if (eventKind != ReaderEventKind.None)
             {
-                if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
         }
         private void OnConnected(IAsyncResult ar)
@@ -348,13 +348,13 @@ namespace weltetra.reader.api
                     thread.Start(this);
                     eventKind = ReaderEventKind.Connected;
                     message = eventKind.ToString();
-                    if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
+                    if (readerEvent != null) readerEvent(this, new ReaderEventArgs(eventKind, message, null, 0));
                 }
             }
             catch (SocketException se)
             {
                 message = se.Message;
-                if (f != null) f(this, new ReaderEventArgs(eventKind, message, null, 0));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
             catch (ObjectDisposedException)
             {
@@ -389,7 +389,7 @@ namespace weltetra.reader.api
                                MacAddress.StartsWith("0:26:F4:3:", StringComparison.OrdinalIgnoreCase) ? ModelType.NL_RF2200:ModelType.NL_RF1000;
             this.ModelType = nModel;
             this.socket = socket;
-            f(this, new ReaderEventArgs(ReaderEventKind.Connected, ReaderEventKind.Connected.ToString(), null, 0));
+            readerEvent(this, new ReaderEventArgs(ReaderEventKind.Connected, ReaderEventKind.Connected.ToString(), null, 0));
             Thread thread = new Thread(new ParameterizedThreadStart(SocketHandler));
             IsRunningThread = true;
             thread.Start(this);
@@ -428,7 +428,7 @@ namespace weltetra.reader.api
                         watch.Reset();
                         nTotalReceive = 0;
                         UnSetReaderState(ReaderState.Monitoring);
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.timeout, ReaderEventKind.timeout.ToString(), null, 0));
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.timeout, ReaderEventKind.timeout.ToString(), null, 0));
                     }
                     try
                     {
@@ -457,7 +457,7 @@ namespace weltetra.reader.api
                     catch (ObjectDisposedException ode)
                     {
                         UnSetReaderState(ReaderState.All);
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ode.Message, closeType));
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ode.Message, closeType));
                         break;
                     }
                     catch (SocketException se)
@@ -471,14 +471,14 @@ namespace weltetra.reader.api
                         }
                         else
                         {
-                            if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, se.Message, closeType));
+                            if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, se.Message, closeType));
                             Dispose();
                             break;
                         }
                     }
                     catch (Exception e)
                     {
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, e.Message, closeType));
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, e.Message, closeType));
                         Dispose();
                         break;
                     }
@@ -496,7 +496,7 @@ namespace weltetra.reader.api
                     }
                 }
                 UnSetReaderState(ReaderState.All);
-                if (!IsRunningThread && f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, "Disconnected", closeType));
+                if (!IsRunningThread && readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, "Disconnected", closeType));
             }
             catch
             {
@@ -557,7 +557,7 @@ namespace weltetra.reader.api
         {
             if (packetType == PacketType.Default)
             {
-                if (f != null)
+                if (readerEvent != null)
                 {
                     if (connectType == ConnectType.NLNetwork)
                     {
@@ -579,42 +579,42 @@ namespace weltetra.reader.api
                                     case "T": // tag 
                                         if (IsTagReading)
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GetTagMemory, string.Empty, rsp, rsp.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GetTagMemory, string.Empty, rsp, rsp.Length));
                                         }
                                         else
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagId, string.Empty, rsp, rsp.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagId, string.Empty, rsp, rsp.Length));
                                         }
                                         break;
                                     case "G": // gpio
                                         if (resp.Substring(5, 2) == "99")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOPress, string.Empty, rsp, rsp.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOPress, string.Empty, rsp, rsp.Length));
                                         }
                                         else if (resp.Substring(5, 2) == "02")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIORelease, string.Empty, rsp, rsp.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIORelease, string.Empty, rsp, rsp.Length));
                                         }
                                         else if (resp.Substring(2, 1) == "2")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOState, string.Empty, rsp, rsp.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOState, string.Empty, rsp, rsp.Length));
                                         }
                                         break;
                                     case "S": // stop operation response
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StopOperation, string.Empty, rsp, rsp.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StopOperation, string.Empty, rsp, rsp.Length));
                                         break;
                                     case "R": // single tag read results;
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.RSSI, string.Empty, rsp, rsp.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.RSSI, string.Empty, rsp, rsp.Length));
                                         break;
                                     case "H":
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReport, "HeartBeat", rsp, rsp.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReport, "HeartBeat", rsp, rsp.Length));
                                         break;
                                     case "C": // Tag response code
                                         if (resp.Substring(3, 2) == "01") // Memory Tag Read Result
                                         {
                                             UnSetReaderState(ReaderState.Inventorying);
                                         }
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, Responses(resp.Substring(3, 2)), rsp, rsp.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, Responses(resp.Substring(3, 2)), rsp, rsp.Length));
                                         break;
                                     default:
                                         if (resp.StartsWith(">#PPAC"))
@@ -624,22 +624,22 @@ namespace weltetra.reader.api
                                             switch (test)
                                             {
                                                 case "IN":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case "IS":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputStatus, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputStatus, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case "OS":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioOutputStatus, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioOutputStatus, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case "BT":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
                                                     break;
                                                 case "BF":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
                                                     break;
                                                 case "GV":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioVersion, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioVersion, string.Empty, rsp, rsp.Length));
                                                     break;
                                             }
                                             break;
@@ -653,81 +653,81 @@ namespace weltetra.reader.api
                                                 case (byte)'v':
                                                     if (resp.Substring(0, 3) == ">v9")
                                                     {
-                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, States(resp.Trim().Substring(3)), rsp, rsp.Length));
+                                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, States(resp.Trim().Substring(3)), rsp, rsp.Length));
                                                     }
                                                     else
                                                     {
-                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Version, string.Empty, rsp, rsp.Length));
+                                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Version, string.Empty, rsp, rsp.Length));
                                                     }
                                                     break;
                                                 case (byte)'.':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReportTerm, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReportTerm, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'e':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.AntennaState, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.AntennaState, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'p':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'s':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Session, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Session, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'b':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Buzzer, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Buzzer, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'y':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagInformations, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagInformations, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'t':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryTime, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryTime, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'r':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.IpAddress, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.IpAddress, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'2':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.WritePort, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.WritePort, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'x':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.OperationMode, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.OperationMode, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'F':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FrequencyBand, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FrequencyBand, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'n':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.ChannelNumber, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.ChannelNumber, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'o':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FHSS, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FHSS, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'c':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.ContinueMode, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.ContinueMode, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'O':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubMode, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubMode, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'0':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubModePurgeTime, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubModePurgeTime, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'!':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryBufferClearTime, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryBufferClearTime, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'q':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.QValue, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.QValue, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'Q':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.AlgorithmParameter, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.AlgorithmParameter, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'%':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'A':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryAutoRun, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryAutoRun, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case (byte)'D':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.DebugMode, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.DebugMode, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 default:
-                                                    f.Invoke(this, new ReaderEventArgs(currentEvent, string.Empty, rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(currentEvent, string.Empty, rsp, rsp.Length));
                                                     break;
                                             }
                                             break;
@@ -763,42 +763,42 @@ namespace weltetra.reader.api
                                     case "T": // tag
                                         if (IsTagReading)
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GetTagMemory, string.Empty, rcvBuf, rcvBuf.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GetTagMemory, string.Empty, rcvBuf, rcvBuf.Length));
                                         }
                                         else
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagId, string.Empty, rcvBuf, rcvBuf.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagId, string.Empty, rcvBuf, rcvBuf.Length));
                                         }
                                         break;
                                     case "G":// gpio
                                         if (text.Substring(5, 2) == "99")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOPress, string.Empty, rcvBuf, rcvBuf.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOPress, string.Empty, rcvBuf, rcvBuf.Length));
                                         }
                                         else if (text.Substring(5, 2) == "02")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIORelease, string.Empty, rcvBuf, rcvBuf.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIORelease, string.Empty, rcvBuf, rcvBuf.Length));
                                         }
                                         else if (text.Substring(2, 1) == "2")
                                         {
-                                            f.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOState, string.Empty, rcvBuf, rcvBuf.Length));
+                                            readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.GPIOState, string.Empty, rcvBuf, rcvBuf.Length));
                                         }
                                         break;
                                     case "S": // Stop operation response
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StopOperation, string.Empty, rcvBuf, rcvBuf.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StopOperation, string.Empty, rcvBuf, rcvBuf.Length));
                                         break;
                                     case "R": // sng Tag read results
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.RSSI, string.Empty, rcvBuf, rcvBuf.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.RSSI, string.Empty, rcvBuf, rcvBuf.Length));
                                         break;
                                     case "H":// respond Heartbeat
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReport, string.Empty, rcvBuf, rcvBuf.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReport, string.Empty, rcvBuf, rcvBuf.Length));
                                         break;
                                     case "C": // tag response code
                                         if (text.Substring(3, 2) == "01") // Memory Tag Read Result
                                         {
                                             UnSetReaderState(ReaderState.Inventorying);
                                         }
-                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, string.Empty, rcvBuf, rcvBuf.Length));
+                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, string.Empty, rcvBuf, rcvBuf.Length));
                                         break;
                                     default:
                                         if (text.StartsWith(">#PPAC"))
@@ -807,22 +807,22 @@ namespace weltetra.reader.api
                                             switch (txt)
                                             {
                                                 case "IN":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case "IS":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputStatus, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputStatus, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case "OS":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioOutputStatus, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioOutputStatus, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case "BT": // SioInputTrigger
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, text.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, text.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case "BF":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, text.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, text.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case "GV":
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioVersion, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioVersion, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                             }
                                             break;
@@ -836,81 +836,81 @@ namespace weltetra.reader.api
                                                 case (byte)'v':
                                                     if (text.Substring(0, 3) == ">v9")
                                                     {
-                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, string.Empty, rcvBuf, rcvBuf.Length));
+                                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.State, string.Empty, rcvBuf, rcvBuf.Length));
                                                     }
                                                     else
                                                     {
-                                                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Version, string.Empty, rcvBuf, rcvBuf.Length));
+                                                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Version, string.Empty, rcvBuf, rcvBuf.Length));
                                                     }
                                                     break;
                                                 case (byte)'.':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReportTerm, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.StateReportTerm, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'e':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.AntennaState, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.AntennaState, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'p':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'s':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Session, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Session, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'b':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Buzzer, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Buzzer, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'y':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagInformations, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagInformations, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'t':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryTime, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryTime, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'r':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.IpAddress, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.IpAddress, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'2':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.WritePort, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.WritePort, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'x':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.OperationMode, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.OperationMode, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'F':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FrequencyBand, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FrequencyBand, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'n':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.ChannelNumber, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.ChannelNumber, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'o':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FHSS, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FHSS, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'c':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.ContinueMode, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.ContinueMode, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'O':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubMode, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubMode, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'0':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubModePurgeTime, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventorySubModePurgeTime, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'!':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryBufferClearTime, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryBufferClearTime, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'q':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.QValue, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.QValue, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'Q':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.AlgorithmParameter, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.AlgorithmParameter, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'%':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.Power, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'A':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryAutoRun, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.InventoryAutoRun, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 case (byte)'D':
-                                                    f.Invoke(this, new ReaderEventArgs(ReaderEventKind.DebugMode, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.DebugMode, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                                 default:
-                                                    f.Invoke(this, new ReaderEventArgs(currentEvent, string.Empty, rcvBuf, rcvBuf.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(currentEvent, string.Empty, rcvBuf, rcvBuf.Length));
                                                     break;
                                             }
                                             break;
@@ -940,7 +940,7 @@ namespace weltetra.reader.api
                 {
                     if (monitorState == MonitorState.Monitor)
                     {
-                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagCounts, string.Empty, rcvBuf, nTotalReceive));
+                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.TagCounts, string.Empty, rcvBuf, nTotalReceive));
                         monitorState = MonitorState.Start;
                         watch.Start();
                         return;
@@ -958,7 +958,7 @@ namespace weltetra.reader.api
                             UnSetReaderState(ReaderState.Monitoring);
                         }
                         ReaderEventKind eventKind = (bMoreSize) ? ReaderEventKind.SensorReport : ReaderEventKind.MonitorReport;
-                        f.Invoke(this, new ReaderEventArgs(eventKind, rcvBuf, nTotalReceive));
+                        readerEvent.Invoke(this, new ReaderEventArgs(eventKind, rcvBuf, nTotalReceive));
                     }
                 }
             }
@@ -1640,7 +1640,7 @@ namespace weltetra.reader.api
             currentEvent = ReaderEventKind.GetTagMemory;
             if ((readerState & ReaderState.Inventorying) > 0)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
                 return;
             }
 
@@ -1664,7 +1664,7 @@ namespace weltetra.reader.api
             currentEvent = ReaderEventKind.SetTagMemory;
             if ((readerState & ReaderState.Inventorying) > 0)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
                 return;
             }
             switch (type)
@@ -1687,7 +1687,7 @@ namespace weltetra.reader.api
             currentEvent = ReaderEventKind.SetTagMemory;
             if ((readerState & ReaderState.Inventorying) > 0)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
                 return;
             }
 
@@ -1710,7 +1710,7 @@ namespace weltetra.reader.api
             currentEvent = ReaderEventKind.LockTag;
             if ((readerState & ReaderState.Inventorying) > 0)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
                 return;
             }
             string cmd = "l " + mask + " " + action;
@@ -1727,7 +1727,7 @@ namespace weltetra.reader.api
             currentEvent = ReaderEventKind.KillTag;
             if ((readerState & ReaderState.Inventorying) > 0)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.TagResponseCode, responses["91"], Encoding.ASCII.GetBytes(">9C91\r\n"), 7));
                 return;
             }
             string cmd = "k " + password;
@@ -1832,9 +1832,9 @@ namespace weltetra.reader.api
                     ftpFile.Close();
                 }
             }
-            if (eventKind != ReaderEventKind.None && f != null)
+            if (eventKind != ReaderEventKind.None && readerEvent != null)
             {
-                f.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0)); 
+                readerEvent.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0)); 
             }
         }
         private enum CommandType
@@ -1883,9 +1883,9 @@ namespace weltetra.reader.api
                             ftpFile.Close();
                         }
                     }
-                    if (eventKind != ReaderEventKind.None && f != null)
+                    if (eventKind != ReaderEventKind.None && readerEvent != null)
                     {
-                        f.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0));
+                        readerEvent.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0));
                     }
                     return;
                 case FtpCommandType.ready:
@@ -1922,9 +1922,9 @@ namespace weltetra.reader.api
                     {
                         ftpFile.Close();
                     }
-                    if (f != null)
+                    if (readerEvent != null)
                     {
-                        f.Invoke(this, new ReaderEventArgs(eventKind,message, null, 0));
+                        readerEvent.Invoke(this, new ReaderEventArgs(eventKind,message, null, 0));
                     }
                     return;
                 case FtpCommandType.block:
@@ -1952,23 +1952,23 @@ namespace weltetra.reader.api
                     {
                         ftpFile.Close();
                     }
-                    if (f != null)
+                    if (readerEvent != null)
                     {
-                        f.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0));
+                        readerEvent.Invoke(this, new ReaderEventArgs(eventKind, string.Empty, null, 0));
                     }
                     return;
                 case FtpCommandType.error:
                     ftpFile.Close();
-                    if (f != null)
+                    if (readerEvent != null)
                     {
-                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FtpFileError, string.Empty, null, 0));
+                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FtpFileError, string.Empty, null, 0));
                     };
                     break;
                 case FtpCommandType.eof:
                     ftpFile.Close();
-                    if (f != null)
+                    if (readerEvent != null)
                     {
-                        f.Invoke(this, new ReaderEventArgs(ReaderEventKind.FtpEof, string.Empty, null, 0));
+                        readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.FtpEof, string.Empty, null, 0));
                     };
                     break;
             }
@@ -2026,9 +2026,9 @@ namespace weltetra.reader.api
             {
                 message = Unknown;
             }
-            if (f != null)
+            if (readerEvent != null)
             {
-                f.Invoke(this, new ReaderEventArgs(eventKind, message, null, 0));
+                readerEvent.Invoke(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
             return rt;
         }
@@ -2043,7 +2043,7 @@ namespace weltetra.reader.api
                     {
                         watch.Reset();
                         nTotalReceive = 0;
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.timeout, ReaderEventKind.timeout.ToString(), null, 0));
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.timeout, ReaderEventKind.timeout.ToString(), null, 0));
                     }
                     int nReceive;
                     try
@@ -2066,21 +2066,21 @@ namespace weltetra.reader.api
                     {
                         UnSetReaderState(ReaderState.All);
                         Dispose();  
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ioe.Message, closeType));   //port close exception
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ioe.Message, closeType));   //port close exception
                         break;
                     }
                     catch (ObjectDisposedException ode)
                     {
                         UnSetReaderState(ReaderState.All);
                         Dispose();  // for reconnect
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ode.Message, closeType));   //port close exception
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, ode.Message, closeType));   //port close exception
                         break;
                     }
                     catch (Exception)
                     {
                         UnSetReaderState(ReaderState.All);
                         Dispose();  
-                        if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, Unknown, closeType));  //Open, UnAuthorized
+                        if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, Unknown, closeType));  //Open, UnAuthorized
                         break;
                     }
 
@@ -2101,7 +2101,7 @@ namespace weltetra.reader.api
             }
             catch (Exception e)
             {
-                if (f != null) f(this, new ReaderEventArgs(ReaderEventKind.Disconnected, e.Message, closeType));
+                if (readerEvent != null) readerEvent(this, new ReaderEventArgs(ReaderEventKind.Disconnected, e.Message, closeType));
             }
         }
         private bool Send( SerialPort port, byte[] packet, int nLength)
