@@ -68,7 +68,7 @@ namespace weltetra.reader.api
             states["50"] = "TAGMOE";
             states["13"] = "XXXX";
 
-            ModelNames = new string[5];
+            ModelNames = new string[(int)ModelType.Max];
             ModelNames[(int)ModelType.NL_NONE] = "NL-NONE";
             ModelNames[(int)ModelType.NL_RF100] = "NL-RF100";
             ModelNames[(int)ModelType.NL_RF1000] = "NL-RF1000";
@@ -316,7 +316,7 @@ namespace weltetra.reader.api
                 {
                     socket.Close();
                     NetworkUtil.CloseRemoteIPPort(this.ipAddr, this.socketPort);
-                    throw new SocketException(10060);
+                    throw new SocketException((int)SocketError.TimedOut);
                 }
                 eventKind = ReaderEventKind.None;
                 SetReaderState(ReaderState.Connecting);
@@ -466,7 +466,7 @@ namespace weltetra.reader.api
                         // SocketException(10035 : WSAEWOULDBLOCK) 이 발생할 수 있음
                         // 송신요구에 대한 응답으로 느린속도의 응답이 필요한 것은 일정시간 watch실행하여 대기함.
                         nTick = 3;
-                        if (se.ErrorCode == 10035 || se.ErrorCode == 10036)
+                        if (se.ErrorCode == (int)SocketError.WouldBlock || se.ErrorCode == (int)SocketError.InProgress)
                         {
                         }
                         else
@@ -990,7 +990,7 @@ namespace weltetra.reader.api
                 }
                 catch (SocketException se)
                 {
-                    if (se.ErrorCode == 10035 || se.ErrorCode == 10036)
+                    if (se.ErrorCode == (int)SocketError.WouldBlock || se.ErrorCode == (int)SocketError.InProgress)
                     { 
                     }
                     else
@@ -1066,7 +1066,7 @@ namespace weltetra.reader.api
             {
                 case TagType.ISO18000_6B: break;
                 case TagType.ISO18000_6C_GEN2:
-                    byte cmd = (readType == ReadType.ONE) ? (byte)0x65 : (readType == ReadType.MULTI) ? (byte)0x66 : (byte)0x67;
+                    byte cmd = (readType == ReadType.ONE) ? (byte)GpioMapCommand.SINGLE_INVENTORY : (readType == ReadType.MULTI) ? (byte)GpioMapCommand.NORMAL_INVENTORY : (byte)GpioMapCommand.SELECT_INVENTORY;
                     byte[] payload = new byte[1] { cmd };
                     AddPacket(payload, 1, false);
                     break;
@@ -1075,7 +1075,7 @@ namespace weltetra.reader.api
         public void StopOperation()
         {
             currentEvent = ReaderEventKind.None;
-            byte[] payload = new byte[1] { 0x33 };
+            byte[] payload = new byte[1] { (byte)GpioMapCommand.STOP_INVENTORY };
             AddPacket(payload, 1, false);
         }
         public void GetBuzzer()
