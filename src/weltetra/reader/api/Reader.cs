@@ -619,9 +619,8 @@ namespace weltetra.reader.api
                                     default:
                                         if (resp.StartsWith(">#PPAC"))
                                         {
-                                            string skk = resp;
-                                            string test = skk.Substring(6, 2);
-                                            switch (test)
+                                            string responseType = resp.Substring(6, 2);
+                                            switch (responseType)
                                             {
                                                 case "IN":
                                                     readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rsp, rsp.Length));
@@ -633,10 +632,10 @@ namespace weltetra.reader.api
                                                     readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioOutputStatus, string.Empty, rsp, rsp.Length));
                                                     break;
                                                 case "BT":
-                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, resp.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
                                                     break;
                                                 case "BF":
-                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, skk.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
+                                                    readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioInputTrigger, resp.Substring(7, 1) == "T" ? "Signal Rising Edge" : "Signal Falling Edge", rsp, rsp.Length));
                                                     break;
                                                 case "GV":
                                                     readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioVersion, string.Empty, rsp, rsp.Length));
@@ -803,8 +802,8 @@ namespace weltetra.reader.api
                                     default:
                                         if (text.StartsWith(">#PPAC"))
                                         {// sio commands 
-                                            string txt = text.Substring(6, 2); // get response type
-                                            switch (txt)
+                                            string responseType = text.Substring(6, 2); // get response type
+                                            switch (responseType)
                                             {
                                                 case "IN":
                                                     readerEvent.Invoke(this, new ReaderEventArgs(ReaderEventKind.SioConnected, string.Empty, rcvBuf, rcvBuf.Length));
@@ -1229,8 +1228,7 @@ namespace weltetra.reader.api
         }
         public void SetGpioState(int port, bool enable)
         {
-            string cmd = "";
-            cmd = "x G 2" + port + " " + (enable?"1":"0");
+            string cmd = "x G 2" + port + " " + (enable?"1":"0");
             if (cmd != "")
             {
                 byte[] payload = Encoding.ASCII.GetBytes(cmd);
@@ -1250,7 +1248,6 @@ namespace weltetra.reader.api
                 byte[] payload = Encoding.ASCII.GetBytes(cmd);
                 AddPacket(payload, payload.Length, true);
             }
-            cmd = "";
             cmd = "x G 14 " + (enable ? "1":"0");
             if (cmd != "")
             {
@@ -1261,8 +1258,7 @@ namespace weltetra.reader.api
         public void GetStateReportTerm()
         {
             currentEvent = ReaderEventKind.StateReportTerm;
-            string cmd = "";
-            cmd = "y .";
+            string cmd = "y .";
             if (cmd != "")
             {
                 byte[] payload = Encoding.ASCII.GetBytes(cmd);
@@ -1272,8 +1268,7 @@ namespace weltetra.reader.api
         public void SetStateReportTerm(int time)
         {
             currentEvent = ReaderEventKind.StateReportTerm;
-            string cmd = "";
-            cmd = "x . "+ time;
+            string cmd = "x . "+ time;
             if (cmd != "")
             {
                 byte[] payload = Encoding.ASCII.GetBytes(cmd);
@@ -1530,7 +1525,7 @@ namespace weltetra.reader.api
         }
         public void SetInventoryTime(int msec)
         {
-            msec = (int)(msec / 10);
+            msec = msec / 10;
             string cmd = "x t " + msec;
 
             byte[] payload = Encoding.ASCII.GetBytes(cmd);
@@ -1576,7 +1571,7 @@ namespace weltetra.reader.api
             }
             else
             {
-                payload = new byte[3] { (byte)0x73, (byte)' ', (byte)(state ? 0x31 : 0x30) };
+                payload = new byte[3] { 0x73, (byte)' ', (byte)(state ? 0x31 : 0x30) };
             }
             AddPacket(payload, payload.Length, false);
         }
@@ -1771,8 +1766,7 @@ namespace weltetra.reader.api
             int nCharCount = uniDecoder.GetCharCount(bytes, 0, bytes.Length);
             char[] text = new char[nCharCount];
             nCharCount = uniDecoder.GetChars(bytes, 0, bytes.Length, text, 0);
-            string mytext = new string(text);
-            return mytext;
+            return new string(text);
         }
         // command interface end
 
@@ -1847,7 +1841,7 @@ namespace weltetra.reader.api
         }
         private void ftp()
         {
-            char[] text = new char[] { '|' };
+            char[] separator = new char[] { '|' };
             string[] package;
             bool bResponse;
             ReaderEventKind eventKind = ReaderEventKind.None;
@@ -1856,8 +1850,8 @@ namespace weltetra.reader.api
             switch (command)
             {
                 case FtpCommandType.transfer:
-                    string strText = Encoding.Default.GetString(rcvBuf, 4, (int)(nTotalReceive - 4));
-                    package = strText.Split(text, StringSplitOptions.None); 
+                    string strText = Encoding.Default.GetString(rcvBuf, 4, nTotalReceive - 4);
+                    package = strText.Split(separator, StringSplitOptions.None); 
                     bool bOpen = false;
                     try
                     {
@@ -1874,7 +1868,7 @@ namespace weltetra.reader.api
                         eventKind = ReaderEventKind.FtpFileError;
                     }
                     command = (bOpen) ? FtpCommandType.ready : FtpCommandType.error;
-                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, 0 , (bOpen)? true:false);
+                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, 0 , bOpen);
                     if (bOpen)
                     {
                         eventKind = (bResponse) ? ReaderEventKind.None : ReaderEventKind.FtpFileError;
@@ -1901,7 +1895,7 @@ namespace weltetra.reader.api
                         eventKind = ReaderEventKind.FtpFileError;
                     }
                     command = (bReadOk)? (count > 0)? FtpCommandType.block:FtpCommandType.eof: FtpCommandType.error;
-                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, count, (command == FtpCommandType.block)? true:false);
+                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, count, command == FtpCommandType.block);
                     if (bReadOk)
                     {
                         eventKind = (bResponse) ? (command != FtpCommandType.block)? ReaderEventKind.FtpEof: ReaderEventKind.FtpBlock : ReaderEventKind.FtpFileError;
@@ -1931,7 +1925,7 @@ namespace weltetra.reader.api
                     bool bWriteOk = false;
                     try
                     {
-                        ftpFile.Write(rcvBuf, 4, (int)nTotalReceive - 4);
+                        ftpFile.Write(rcvBuf, 4, nTotalReceive - 4);
                         bWriteOk = true;
                     }
                     catch (IOException)
@@ -1939,7 +1933,7 @@ namespace weltetra.reader.api
                         eventKind = ReaderEventKind.FtpFileError;
                     }
                     command = (bWriteOk) ? FtpCommandType.ready : FtpCommandType.error;
-                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, 0, (bWriteOk) ? true : false);
+                    bResponse = Send((byte)CommandType.ftp, (byte)command,null, 0, bWriteOk);
                     if (bWriteOk)
                     {
                         eventKind = (bResponse) ? ReaderEventKind.FtpBlock : ReaderEventKind.FtpFileError;
@@ -1984,15 +1978,13 @@ namespace weltetra.reader.api
             bool rt = false;
             ReaderEventKind eventKind = ReaderEventKind.Disconnected;
             string message;
-            bool m = false;
             foreach (string s in SerialPort.GetPortNames())
             {
                 if (s.Contains(portName))
                 {
-                    m = true;
+                    rt = true;
                 }
             }
-            rt = m;
             if (!rt)
             {
                 return rt;
