@@ -139,8 +139,8 @@ namespace weltetra.reader.api
         /// <summary>
         /// Explicit values fix the numeric code of each tag type at 0 and 1.
         /// </summary>
-        ISO18000_6B = (byte)0x00,
-        ISO18000_6C_GEN2 = (byte)0x01,
+        ISO18000_6B = 0x00,
+        ISO18000_6C_GEN2 = 0x01,
     }
 
     public enum CloseType
