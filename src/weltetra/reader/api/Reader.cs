@@ -309,6 +309,7 @@ namespace weltetra.reader.api
                 SocketOption.SetKeepAlive(socket, keepAliveTime);
 
                 AsyncCallback onConnected = new AsyncCallback(OnConnected);
+                SetReaderState(ReaderState.Connecting);
                 IAsyncResult iaSyncResult = socket.BeginConnect(new IPEndPoint(IPAddress.Parse(ipAddr), port), onConnected, socket);                
                 bool success = iaSyncResult.AsyncWaitHandle.WaitOne(connectTimeOut, true);
 
@@ -319,7 +320,6 @@ namespace weltetra.reader.api
                     throw new SocketException((int)SocketError.TimedOut);
                 }
                 eventKind = ReaderEventKind.None;
-                SetReaderState(ReaderState.Connecting);
             }
             catch (SocketException se)
             {
