@@ -63,6 +63,7 @@ namespace ReaderTests
             reader.ConnectSocket("localhost", port);
             Assert.Equal(Reader.Unknown, first.Next(ReaderEventKind.Disconnected).Message);
             Assert.Equal(Reader.Unknown, second.Next(ReaderEventKind.Disconnected).Message);
+            Assert.False(reader.IsConnecting);
             reader.ConnectSocket("127.0.0.1", port); // refused
             Assert.Equal(new SocketException(10061).Message, first.Next(ReaderEventKind.Disconnected).Message);
             Assert.Equal(new SocketException(10061).Message, second.Next(ReaderEventKind.Disconnected).Message);

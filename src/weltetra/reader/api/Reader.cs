@@ -330,6 +330,7 @@ namespace weltetra.reader.api
             }
             if (eventKind != ReaderEventKind.None)
             {
+                UnSetReaderState(ReaderState.Connecting);
                 if (readerEvent != null) readerEvent(this, new ReaderEventArgs(eventKind, message, null, 0));
             }
         }
